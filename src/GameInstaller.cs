@@ -753,7 +753,7 @@ namespace CalteTo
             Directory.CreateDirectory(newDir);
             // The trailing separator makes the containment test reject siblings such as "NewX" as
             // well as "..\" escapes.
-            string newDirPrefix = newDir.TrimEnd('\\') + "\\";
+            string newDirPrefix = newDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             using (ZipArchive za = ZipFile.OpenRead(zip))
             {
@@ -1295,9 +1295,9 @@ namespace CalteTo
                 catch (Exception)
                 {
                 }
-                // The trailing backslash keeps a sibling such as "GameOld" from passing a prefix
+                // The trailing separator keeps a sibling such as "GameOld" from passing a prefix
                 // test against "Game".
-                if (full != null && full.StartsWith(gameDir + "\\", StringComparison.OrdinalIgnoreCase))
+                if (full != null && full.StartsWith(gameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     bool viaLink = false;
                     // Every folder between the game folder and the file is checked, excluding the
@@ -1748,7 +1748,7 @@ namespace CalteTo
 
                 foreach (string full in plan.Delete)
                 {
-                    if (full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) && File.Exists(full))
+                    if (full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(full))
                     {
                         MoveAside(full, root, done);
                     }
@@ -1974,7 +1974,7 @@ namespace CalteTo
                             if (GameManifest.IsSafePath(rel))
                             {
                                 string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
-                                if (full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+                                if (full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 {
                                     FileUtil.TryDeleteFile(full);
                                 }
