@@ -49,8 +49,10 @@ namespace CalteTo {
 				// the folder somewhere else.
 				if (root.IndexOf("..", StringComparison.Ordinal) >= 0) return false;
 				string full = Path.GetFullPath(root).TrimEnd('\\', '/');
-				// Only a path that starts with a drive letter is accepted.
-				if (root.Length < 3 || root[1] != ':' || (root[2] != '\\' && root[2] != '/')) return false;
+				// Only a path that starts with a drive letter is accepted, or, where the system has
+				// no drive letters, one that starts with '/'.
+				if (Path.DirectorySeparatorChar == '/' ? root[0] != '/'
+					: root.Length < 3 || root[1] != ':' || (root[2] != '\\' && root[2] != '/')) return false;
 				string drive = Path.GetPathRoot(full);
 				if (drive == null) return false;
 				drive = drive.TrimEnd('\\', '/');

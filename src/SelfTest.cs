@@ -37,6 +37,9 @@ namespace CalteTo
         static string source;
         static LatestInfo V1, V2, NoExe, Flat, Slip;
         static readonly StringBuilder transcript = new StringBuilder();
+        // Windows: drive letters, cmd.exe, Segoe UI, and files that cannot be moved while open.
+        static readonly bool windows = Path.DirectorySeparatorChar == '\\';
+        const string NoMoveLock = "this system lets a file that is open be moved, so the move cannot be made to fail";
 
         /// <summary>
         /// Entry point for --selftest. Returns 2 for bad or refused arguments, 1 if any test
@@ -131,7 +134,8 @@ namespace CalteTo
             Test("zip with a path that escapes the folder rejected", ZipSlip);
             Test("zip with GalvoRa.exe at the top level installs", FlatZip);
             Test("game running: update refused before downloading", GameRunningPrecheck);
-            Test("old version kept when the swap fails, retry needs no new download", SwapFails);
+            if (windows) Test("old version kept when the swap fails, retry needs no new download", SwapFails);
+            else Skip("old version kept when the swap fails, retry needs no new download", NoMoveLock);
             Test("interrupted swap is repaired on next start", InterruptedSwap);
             Test("not enough disk space is reported, nothing changed", NoDiskSpace);
             Test("repair removes game, version.txt and downloads", RepairRemoves);
@@ -666,8 +670,10 @@ namespace CalteTo
                 Expect(!Paths.IsSafeRoot(b), "refuses '" + (b ?? "(null)") + "'");
                 Expect(!GameInstaller.Cleanup(b), "Cleanup does nothing for '" + (b ?? "(null)") + "'");
             }
-            // Only a folder named GalvoRa, at a normal absolute location, is accepted.
-            Expect(Paths.IsSafeRoot("C:\\Users\\someone\\AppData\\Local\\GalvoRa"), "accepts a normal %LOCALAPPDATA%\\GalvoRa");
+            // Only a folder named GalvoRa, at a normal absolute location, is accepted: on a drive
+            // where the system has drive letters, under '/' where it has none.
+            if (windows) Expect(Paths.IsSafeRoot("C:\\Users\\someone\\AppData\\Local\\GalvoRa"), "accepts a normal %LOCALAPPDATA%\\GalvoRa");
+            else Expect(Paths.IsSafeRoot("/home/someone/.local/share/GalvoRa"), "accepts a normal ~/.local/share/GalvoRa");
             string real = Paths.DefaultRoot();                 // the one active data folder, wherever it is
             // The real default must pass, or the launcher could not clean up its own folder.
             Expect(real != null && Paths.IsSafeRoot(real), "accepts this PC's real default folder (" + real + ")");
@@ -682,9 +688,9 @@ namespace CalteTo
                 "\"file\":\"GalvoRa-win64-20261129-1611.zip\",\"bytes\":855251498," +
                 "\"updated\":\"2026-11-29T19:42:09.243Z\"}");
             Expect(info.File == "GalvoRa-win64-20261129-1611.zip" && info.Bytes == 855251498, "file name and size read");
-            Expect(info.Url.ToString() == "https://galvora.io/download/GalvoRa-win64-20261129-1611.zip",
-                   "relative link resolved against https://galvora.io (" + info.Url + ")");
-            Expect(info.RestrictToSite, "download is pinned to galvora.io");
+            Expect(info.Url.ToString() == Net.SiteBase + "/download/GalvoRa-win64-20261129-1611.zip",
+                   "relative link resolved against " + Net.SiteBase + " (" + info.Url + ")");
+            Expect(info.RestrictToSite, "download is pinned to " + Net.SiteHost);
             // 855251498 / 1048576 is about 815.6, shown rounded as "816 MB". The same 1024-based
             // units give 1288490189 as "1.2 GB" and 12268339.2 B/s as "11.7 MB/s".
             Expect(Fmt.Bytes(info.Bytes) == "816 MB", "855251498 bytes shown as 816 MB (was " + Fmt.Bytes(info.Bytes) + ")");
@@ -697,7 +703,7 @@ namespace CalteTo
             // Each of these answers must make ParseDownloadInfo throw FormatException. Any other
             // outcome fails the test.
             ExpectBadInfo("{\"ok\":true,\"url\":\"https://evil.example/GalvoRa.zip\",\"file\":\"GalvoRa.zip\",\"bytes\":5}", "a link to another site");
-            ExpectBadInfo("{\"ok\":true,\"url\":\"http://galvora.io/download/a.zip\",\"file\":\"a.zip\",\"bytes\":5}", "a link without https");
+            ExpectBadInfo("{\"ok\":true,\"url\":\"http://" + Net.SiteHost + "/download/a.zip\",\"file\":\"a.zip\",\"bytes\":5}", "a link without https");
             ExpectBadInfo("{\"ok\":true,\"url\":\"//evil.example/a.zip\",\"file\":\"a.zip\",\"bytes\":5}", "a protocol-relative link to another site");
             // The escaped JSON "..\\..\\a.zip" becomes ..\..\a.zip, a name that contains folders.
             ExpectBadInfo("{\"ok\":true,\"url\":\"/download/a.zip\",\"file\":\"..\\\\..\\\\a.zip\",\"bytes\":5}", "a file name with folders in it");
@@ -721,7 +727,7 @@ namespace CalteTo
                 "\"installer\":\"/download/GalvoRaSetup.msi\",\"installerBytes\":913408," +
                 "\"launcherVersion\":\"1.2.0\",\"installerSha256\":\"" + fp + "\"}");
             Expect(offer.LauncherVersion == "1.2.0" && offer.InstallerBytes == 913408 && offer.InstallerSha256 == fp &&
-                   offer.InstallerUrl.ToString() == "https://galvora.io/download/GalvoRaSetup.msi", "a launcher update offer is read");
+                   offer.InstallerUrl.ToString() == Net.SiteBase + "/download/GalvoRaSetup.msi", "a launcher update offer is read");
             // For each rejected offer, the download info itself is still accepted. Only the
             // launcher update is dropped, seen as LauncherVersion staying null.
             Expect(Net.ParseDownloadInfo("{\"ok\":true,\"url\":\"/download/GalvoRa-win64-20261129-1611.zip\"," +
@@ -746,11 +752,11 @@ namespace CalteTo
             Expect(!Net.ParseStatus("{\"online\":false}").Online, "offline status read");
             // A negative player count is clamped to 0, not shown.
             Expect(Net.ParseStatus("{\"online\":true,\"players\":-4}").Players == 0, "negative player count clamped");
-            // The host must be exactly galvora.io, on https, on the default port. A look-alike
-            // host, a different port, or galvora.io appearing in the path all fail.
-            Expect(Net.IsSiteUrl(new Uri("https://galvora.io/x")) && !Net.IsSiteUrl(new Uri("https://galvora.io.evil.example/x")) &&
-                   !Net.IsSiteUrl(new Uri("https://galvora.io:8443/x")) && !Net.IsSiteUrl(new Uri("https://www.evil.example/galvora.io")),
-                   "only https://galvora.io counts as the site");
+            // The host must be exactly the site's, on https, on the default port. A look-alike
+            // host, a different port, or the site's name appearing in the path all fail.
+            Expect(Net.IsSiteUrl(new Uri(Net.SiteBase + "/x")) && !Net.IsSiteUrl(new Uri(Net.SiteBase + ".evil.example/x")) &&
+                   !Net.IsSiteUrl(new Uri(Net.SiteBase + ":8443/x")) && !Net.IsSiteUrl(new Uri("https://www.evil.example/" + Net.SiteHost)),
+                   "only " + Net.SiteBase + " counts as the site");
         }
 
         static void ButtonStates()
@@ -813,7 +819,7 @@ namespace CalteTo
             vs = ViewBuilder.Build(m, "1.0.0");
             Expect(vs.ButtonText == "PLAY" && vs.Sub.IndexOf("could not check for updates", StringComparison.OrdinalIgnoreCase) >= 0,
                    "site unreachable + game installed: PLAY and says it could not check");
-            Expect(vs.ServerText == "CAN'T REACH GALVORA.IO", "server tag: " + vs.ServerText);
+            Expect(vs.ServerText == "CAN'T REACH GAMEHOST.EXAMPLE", "server tag: " + vs.ServerText);
             m.Installed = null;
             vs = ViewBuilder.Build(m, "1.0.0");
             // With nothing installed and no download info there is nothing to play or install, so
@@ -1093,7 +1099,8 @@ namespace CalteTo
             Test("a folder link inside the game folder is never written through or deleted through", FolderLinkSafety);
             Test("older service without build/manifest: update still works with the whole zip", OldServiceUsesZip);
             Test("changed files bigger than the zip: the zip is used", PatchBiggerThanZipUsesZip);
-            Test("putting files in place fails half-way: everything is moved back, the retry downloads nothing", ApplyFailsAndRollsBack);
+            if (windows) Test("putting files in place fails half-way: everything is moved back, the retry downloads nothing", ApplyFailsAndRollsBack);
+            else Skip("putting files in place fails half-way: everything is moved back, the retry downloads nothing", NoMoveLock);
             Test("launcher killed while putting an update in place: undone at the next start", InterruptedApplyIsUndone);
             Test("the window (never shown): UPDATE by patch with patch wording, REPAIR by files", WindowPatchAndRepair);
             Test("no code, token, e-mail or account secret in the log, the report or any launcher file", NoSecretsAnywhere);
@@ -1381,7 +1388,7 @@ namespace CalteTo
             // sending anything.
             try { Net.PostJson("https://example.com/api/launcher/start", "{}", 2000, out int _); } catch (IOException) { refused = true; }
             Expect(refused, "a sign-in request to any address but the service is refused before it is sent");
-            Expect(!Net.UseLocalService("http://example.com:8080") && !Net.UseLocalService("https://127.0.0.1:1") && !Net.UseLocalService("http://127.0.0.1.evil.example:80") && Net.ServiceIsSite && Net.ServiceBase == "https://galvora.io", "--service accepts only http://127.0.0.1 or http://localhost");
+            Expect(!Net.UseLocalService("http://example.com:8080") && !Net.UseLocalService("https://127.0.0.1:1") && !Net.UseLocalService("http://127.0.0.1.evil.example:80") && Net.ServiceIsSite && Net.ServiceBase == Net.SiteBase, "--service accepts only http://127.0.0.1 or http://localhost");
         }
 
         /// <summary>
@@ -1463,7 +1470,8 @@ namespace CalteTo
                     Expect(tb.Height >= 18 * scale && Math.Abs((tb.Top + tb.Bottom) / 2f - (fr.Top + fr.Height / 2) * scale) <= 2, "tall enough for its text and centred in the field");
                     Expect(tb.BorderStyle == BorderStyle.None && tb.BackColor.ToArgb() == Palette.Cream.ToArgb() && tb.ForeColor.ToArgb() == Palette.Ink.ToArgb() && !tb.Multiline,
                            "border-less, cream background, ink text, one line");
-                    Expect(tb.Font.Name.StartsWith("Segoe UI", StringComparison.Ordinal) && Math.Abs(tb.Font.Size - 17f * scale) < 0.5f,
+                    // Segoe UI comes with Windows; elsewhere the system's fallback font stands in.
+                    Expect((!windows || tb.Font.Name.StartsWith("Segoe UI", StringComparison.Ordinal)) && Math.Abs(tb.Font.Size - 17f * scale) < 0.5f,
                            "in the launcher's text font (" + tb.Font.Name + " " + tb.Font.Size + ")");
 
                     // Type the address, send it: the answer says a code is on its way.
@@ -2185,12 +2193,12 @@ namespace CalteTo
                 Directory.CreateDirectory(outside);
                 File.WriteAllText(Path.Combine(outside, "precious.txt"), "must survive");
                 string link = Path.Combine(P.GameDir, "Linked");
-                // The junction needs mklink. If it cannot be made, the test fails rather than
+                // The link needs mklink, or ln -s. If it cannot be made, the test fails rather than
                 // passing without checking anything.
                 if (!MakeJunction(link, outside))
                 {
                     FileUtil.TryDeleteTree(outside);
-                    throw new Exception("could not create a folder link (mklink /J) for this test");
+                    throw new Exception("could not create a folder link (mklink /J or ln -s) for this test");
                 }
                 try
                 {
@@ -2222,14 +2230,16 @@ namespace CalteTo
         }
 
         /// <summary>
-        /// Creates a junction with "mklink /J". Success is judged by a reparse-point folder
-        /// existing afterwards, not by the exit code.
+        /// Creates a junction with "mklink /J", or where there is no cmd.exe a symbolic link with
+        /// "ln -s". Success is judged by a reparse-point folder existing afterwards, not by the
+        /// exit code.
         /// </summary>
         static bool MakeJunction(string link, string target)
         {
             try
             {
-                ProcessStartInfo si = new ProcessStartInfo("cmd.exe", "/c mklink /J \"" + link + "\" \"" + target + "\"");
+                ProcessStartInfo si = windows ? new ProcessStartInfo("cmd.exe", "/c mklink /J \"" + link + "\" \"" + target + "\"")
+                                              : new ProcessStartInfo("ln", "-s \"" + target + "\" \"" + link + "\"");
                 si.UseShellExecute = false;
                 si.CreateNoWindow = true;
                 si.RedirectStandardOutput = true;
@@ -2452,7 +2462,7 @@ namespace CalteTo
             {
                 // The game folder holds the fake build's files, including seeded random bytes, so
                 // it is left out of the search.
-                if (file.StartsWith(P.GameDir + "\\", StringComparison.OrdinalIgnoreCase)) continue;   // the test game files are not the launcher's own
+                if (file.StartsWith(P.GameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;   // the test game files are not the launcher's own
                 byte[] raw = File.ReadAllBytes(file);
                 checked_files++;
                 // Each secret is searched in UTF-8 and in UTF-16.

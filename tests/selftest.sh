@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# The self-test (src/SelfTest.cs) in both of its modes: builds, writes the test zips, starts the
+# local test server and runs --selftest on the zip files on disk, then over HTTP, each with a fresh
+# data folder. Fails when either run fails.
+set -u
+cd "$(dirname "$0")/.."
+dotnet build -nologo -v q CalteTo.csproj || exit 1
+work=$(mktemp -d)
+python3 tests/make_zips.py "$work/zips" || exit 1
+python3 tests/server.py "$work/zips" "$work/port" 120 &
+server=$!
+trap 'kill $server 2>/dev/null; rm -rf "$work"' EXIT
+for i in $(seq 100); do [ -f "$work/port" ] && break; sleep 0.1; done
+selftest() { MONO_IOMAP=all xvfb-run -a mono bin/Debug/net48/CalteTo.exe --selftest --source "$1" --data "$2"; }
+status=0
+selftest "$work/zips/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-files" || status=1
+selftest "http://127.0.0.1:$(cat "$work/port")/files/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-http" || status=1
+exit $status
