@@ -152,6 +152,14 @@ namespace CalteTo
         /// </summary>
         public Action<string> AfterFile;                        // called after a file has been sent
         public readonly List<string> FilesServed = new List<string>();
+        /// <summary>
+        /// What the window asks for besides the builds. Each answers 404 while unset, and the
+        /// launcher installer is offered in /api/download only while it is set.
+        /// </summary>
+        public ServerStatus Status;                             // answered at /api/status
+        public string News;                                     // answered at /news.txt
+        public byte[] LauncherInstaller;                        // served under /download/ as an .msi
+        public string LauncherVersion;                          // the version it installs
 
         sealed class Acct { public string Id, Secret, Name, Email; public int Level; }
         readonly List<Acct> accounts = new List<Acct>();
@@ -281,8 +289,20 @@ namespace CalteTo
                 return;
             }
 
-            // Every GET is 404 until SetBuild has been called. The account POSTs work without a
-            // build.
+            ServerStatus st = Status;
+            string news = News;
+            if (method == "GET" && path == "/api/status" && st != null)
+            {
+                Dictionary<string, object> o = new Dictionary<string, object>();
+                o["online"] = st.Online; o["players"] = st.Players; o["matches"] = st.Matches; o["servers"] = st.Servers;
+                SendText(ctx, 200, "application/json", new JavaScriptSerializer().Serialize(o));
+                return;
+            }
+            if (method == "GET" && path == "/news.txt" && news != null)
+            { SendText(ctx, 200, "text/plain; charset=utf-8", news); return; }
+
+            // Every other GET is 404 until SetBuild has been called. The account POSTs work
+            // without a build.
             if (method != "GET" || b == null)
             { SendText(ctx, 404, "text/plain", "not found"); return; }
 
@@ -292,6 +312,12 @@ namespace CalteTo
                 o["ok"] = true; o["url"] = "/download/" + b.ZipName; o["file"] = b.ZipName; o["bytes"] = z.Length;
                 o["updated"] = "2026-11-29T22:10:00.000Z";
                 if (!OldService) { o["build"] = b.Name; o["manifest"] = "/download/manifest.json"; }
+                byte[] msi = LauncherInstaller;
+                if (msi != null)
+                {
+                    o["launcherVersion"] = LauncherVersion; o["installer"] = "/download/" + InstallerName;
+                    o["installerBytes"] = msi.Length; o["installerSha256"] = Hashing.OfBytes(msi);
+                }
                 SendText(ctx, 200, "application/json", new JavaScriptSerializer().Serialize(o));
                 return;
             }
@@ -299,6 +325,11 @@ namespace CalteTo
             {
                 Interlocked.Increment(ref ManifestRequests);
                 SendText(ctx, 200, "application/json", b.Manifest(ExtraManifestEntry));
+                return;
+            }
+            if (LauncherInstaller != null && path == "/download/" + InstallerName)
+            {
+                SendBytes(ctx, LauncherInstaller);
                 return;
             }
             if (path == "/download/" + b.ZipName)
@@ -332,6 +363,8 @@ namespace CalteTo
 
             SendText(ctx, 404, "text/plain", "not found");
         }
+
+        string InstallerName { get { return "GalvoRaSetup-" + LauncherVersion + ".msi"; } }
 
         void SignIn(HttpListenerContext ctx, string what, Dictionary<string, object> q)
         {

@@ -627,6 +627,7 @@ namespace CalteTo
         public bool TestBusy { get { return model.Working; } }
         public bool TestSignInBusy { get { return model.SignIn.Busy || model.AccountChecking; } }
         public void TestStartAccountCheck() { StartAccountCheck(); }
+        public void TestStartChecks() { StartChecks(); }
         public void TestAfterSplashFailed() { AfterSplashFailed(); }
     }
 }

@@ -1087,6 +1087,7 @@ namespace CalteTo
             Test("stored sign-in that the service has ended: file deleted, sign-in panel says so", SignedOutByService);
             Test("stored sign-in, service unreachable or answering rubbish at start: stays signed in", ServiceUnreachableAtStart);
             Test("stored sign-in confirmed at start; a changed name is taken over into the file", NameRefreshedAtStart);
+            Test("the shown window's start check shows the service's server status and news", WindowStartCheck);
             Test("SIGN OUT asks first; signed out there is no PLAY by button, Enter, Space or the retry path", SignOutAndNoPlay);
             Test("first install from the service takes the zip and records every file", FirstInstallRecords);
             Test("update fetches only what changed: 2 changed, 1 added, 1 removed; nothing else is read or downloaded", PatchChangedFiles);
@@ -1699,6 +1700,26 @@ namespace CalteTo
                     AccountInfo acc = AccountStore.Load(P.AccountFile);
                     // The stored id and secret must not change. Only the name is taken over.
                     Expect(acc != null && acc.Name == "Speedier" && s.HasAccount(acc.Id, acc.Secret, "Speedier"), "and stored; id and secret are unchanged");
+                }
+            });
+        }
+
+        static void WindowStartCheck()
+        {
+            WithService(s =>
+            {
+                InstalledAndCurrent(s);
+                s.Status = new ServerStatus { Online = true, Players = 12, Matches = 3, Servers = 2 };
+                s.News = "News from the service\nA line of it.";
+                using (MainForm f = NewForm())
+                {
+                    f.TestStartChecks();
+                    ViewState vs = f.TestView();
+                    // The answers arrive on the UI thread, so messages are pumped until both are in.
+                    for (Stopwatch sw = Stopwatch.StartNew(); (vs.ServerText == "CONNECTING..." || vs.NewsTitle != "NEWS FROM THE SERVICE") && sw.Elapsed.TotalSeconds < 10; vs = f.TestView())
+                    { Application.DoEvents(); Thread.Sleep(5); }
+                    Expect(vs.ServerText == "SERVERS ONLINE - 12 PLAYING", "the server line comes from the service (" + vs.ServerText + ")");
+                    Expect(vs.NewsTitle == "NEWS FROM THE SERVICE" && vs.NewsLines.Count == 1, "the news comes from the service (" + vs.NewsTitle + ")");
                 }
             });
         }
