@@ -144,7 +144,7 @@ namespace CalteTo
         /// manifest and per-file routes.
         /// </summary>
         public bool OldService;                                 // answers without a build name or manifest
-        public string CorruptPath;                              // one file whose download comes back wrong
+        public string CorruptPath;                              // one file (or the installer) whose download comes back wrong
         public string ExtraManifestEntry;                       // extra JSON appended to the manifest's file list
         /// <summary>
         /// Runs on the listener thread after the response is closed, so a test can change the build
@@ -327,9 +327,12 @@ namespace CalteTo
                 SendText(ctx, 200, "application/json", b.Manifest(ExtraManifestEntry));
                 return;
             }
-            if (LauncherInstaller != null && path == "/download/" + InstallerName)
+            byte[] installer = LauncherInstaller;
+            if (installer != null && path == "/download/" + InstallerName)
             {
-                SendBytes(ctx, LauncherInstaller);
+                if (CorruptPath == InstallerName)
+                { installer = (byte[])installer.Clone(); installer[installer.Length / 2] ^= 0x5A; }
+                SendBytes(ctx, installer);
                 return;
             }
             if (path == "/download/" + b.ZipName)

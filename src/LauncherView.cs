@@ -69,7 +69,7 @@ namespace CalteTo
 
         void Add(List<HitArea> list, string id, RectangleF r)
         {
-            list.Add(new HitArea { Id = id, Bounds = new RectangleF(r.X * Scale, r.Y * Scale, r.Width * Scale, r.Height * Scale) });
+            list.Add(new HitArea { Id = id, Bounds = Px(r) });
         }
 
         public string HitTest(ViewState v, PointF p)
@@ -83,7 +83,6 @@ namespace CalteTo
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAlias;
-            g.ScaleTransform(Scale, Scale);
             Fill(g, Palette.Ink, new RectangleF(0, 0, DesignWidth, DesignHeight));
             Fill(g, Palette.Pink, new RectangleF(40, 36, 8, 52));
             Text(g, "GALVORA", 44, FontStyle.Bold, Palette.Yellow, new RectangleF(58, 28, 480, 64), StringAlignment.Near);
@@ -96,19 +95,24 @@ namespace CalteTo
             if (v.NewsLines != null)
             {
                 var lines = new RectangleF(60, 344, 460, 146);
-                g.SetClip(lines);
+                g.SetClip(Px(lines));
                 float y = lines.Y;
                 using (Font f = Font(13, FontStyle.Regular))
                     foreach (string line in v.NewsLines)
                     {
-                        SizeF size = g.MeasureString(line, f, (int)lines.Width);
-                        Text(g, line, 13, FontStyle.Regular, Palette.Soft, new RectangleF(lines.X, y, lines.Width, size.Height), StringAlignment.Near);
-                        y += size.Height + 6;
+                        float height = g.MeasureString(line, f, (int)(lines.Width * Scale)).Height / Scale;
+                        Text(g, line, 13, FontStyle.Regular, Palette.Soft, new RectangleF(lines.X, y, lines.Width, height + 2), StringAlignment.Near);
+                        y += height + 6;
                     }
                 g.ResetClip();
             }
 
-            Text(g, v.Headline, 28, FontStyle.Bold, v.HeadlineColor, new RectangleF(600, 196, 340, 40), StringAlignment.Near);
+            // A long headline gets a smaller font rather than being cut.
+            float headline = 28;
+            if (v.Headline != null)
+                using (Font f = Font(headline, FontStyle.Bold))
+                    headline = Math.Max(16, headline * Math.Min(1, 330 * Scale / g.MeasureString(v.Headline, f).Width));
+            Text(g, v.Headline, headline, FontStyle.Bold, v.HeadlineColor, new RectangleF(600, 196, 340, 40), StringAlignment.Near);
             Text(g, v.Sub, 14, FontStyle.Regular, v.SubIsError ? Palette.Pink : Palette.Soft, new RectangleF(600, 240, 340, 80), StringAlignment.Near);
 
             if (v.Working)
@@ -146,7 +150,7 @@ namespace CalteTo
 
         void PaintDialog(Graphics g, ViewState v)
         {
-            using (Brush dim = new SolidBrush(Color.FromArgb(200, Palette.Ink))) g.FillRectangle(dim, 0, 0, DesignWidth, DesignHeight);
+            using (Brush dim = new SolidBrush(Color.FromArgb(200, Palette.Ink))) g.FillRectangle(dim, Px(new RectangleF(0, 0, DesignWidth, DesignHeight)));
             Fill(g, Palette.Panel, DialogBox);
             Fill(g, Palette.Yellow, new RectangleF(DialogBox.X, DialogBox.Y, DialogBox.Width, 6));
             Text(g, v.Dialog.Title, 22, FontStyle.Bold, Palette.Cream, new RectangleF(314, 184, 352, 32), StringAlignment.Near);
@@ -173,7 +177,7 @@ namespace CalteTo
             using (Font f = Font(size, FontStyle.Bold))
             using (Brush b = new SolidBrush(ink))
             using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                if (text != null) g.DrawString(text, f, b, r, sf);
+                if (text != null) g.DrawString(text, f, b, Px(r), sf);
         }
 
         void Link(Graphics g, ViewState v, string id, string text, RectangleF r, bool enabled)
@@ -187,24 +191,30 @@ namespace CalteTo
             return Color.FromArgb((int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t));
         }
 
-        static void Fill(Graphics g, Color c, RectangleF r)
+        /// <summary>Design units to window pixels. Text is drawn in pixels too, so it is laid out as it is measured.</summary>
+        RectangleF Px(RectangleF r)
         {
-            using (Brush b = new SolidBrush(c)) g.FillRectangle(b, r);
+            return new RectangleF(r.X * Scale, r.Y * Scale, r.Width * Scale, r.Height * Scale);
         }
 
-        static void Text(Graphics g, string text, float size, FontStyle style, Color c, RectangleF r, StringAlignment align)
+        void Fill(Graphics g, Color c, RectangleF r)
+        {
+            using (Brush b = new SolidBrush(c)) g.FillRectangle(b, Px(r));
+        }
+
+        void Text(Graphics g, string text, float size, FontStyle style, Color c, RectangleF r, StringAlignment align)
         {
             if (string.IsNullOrEmpty(text)) return;
             using (Font f = Font(size, style))
             using (Brush b = new SolidBrush(c))
             using (var sf = new StringFormat { Alignment = align, Trimming = StringTrimming.EllipsisWord })
-                g.DrawString(text, f, b, r, sf);
+                g.DrawString(text, f, b, Px(r), sf);
         }
 
-        /// <summary>The launcher's text font, in design pixels (the painter's transform scales it).</summary>
-        public static Font Font(float size, FontStyle style)
+        /// <summary>The launcher's text font, size given in design units.</summary>
+        Font Font(float size, FontStyle style)
         {
-            return new Font("Segoe UI", size, style, GraphicsUnit.Pixel);
+            return new Font("Segoe UI", size * Scale, style, GraphicsUnit.Pixel);
         }
     }
 }

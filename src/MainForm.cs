@@ -602,20 +602,78 @@ namespace CalteTo
             base.OnFormClosing(e);
         }
 
+        // ---------------------------------------------------------------- --screenshot
+
+        /// <summary>The mouse at the middle of the hit area id, moved there as a player would; null when the view has no such area.</summary>
+        MouseEventArgs MouseOver(string id)
+        {
+            foreach (HitArea a in view.Areas(View()))
+                if (a.Id == id)
+                {
+                    var at = new MouseEventArgs(MouseButtons.Left, 1, (int)(a.Bounds.X + a.Bounds.Width / 2), (int)(a.Bounds.Y + a.Bounds.Height / 2), 0);
+                    OnMouseMove(at);
+                    return at;
+                }
+            return null;
+        }
+
+        public void Hover(string id) { MouseOver(id); }
+
+        /// <summary>One name for each view ViewBuilder builds, for --screenshot --state.</summary>
+        public static readonly string[] States = { "signin-email", "signin-code", "signin-username", "checking", "install", "update",
+            "update-patch", "play", "cant-check", "retry", "downloading", "updating", "repairing", "reconnecting", "checking-files",
+            "unpacking", "finishing", "ask-repair", "ask-signout" };
+
+        /// <summary>Puts the window into one of the States, signed in as Speedy with a sample build on offer.</summary>
+        public void ShowState(string state)
+        {
+            LatestInfo latest = new LatestInfo { File = "GalvoRa-win64-20261129-1611.zip", Bytes = 855251498 };
+            model.Checking = false;
+            model.StatusKnown = true;
+            model.Status = new ServerStatus { Online = true, Players = 1234, Matches = 98, Servers = 12 };
+            model.SignedIn = true;
+            model.AccountName = "Speedy";
+            model.Latest = latest;
+            model.Installed = latest.File;
+            ProgressInfo p = new ProgressInfo { Phase = Phase.Preparing, Done = 436207616, Total = latest.Bytes, BytesPerSecond = 12268339.2 };
+            switch (state)
+            {
+                case "signin-email": model.SignedIn = false; break;
+                case "signin-code": model.SignedIn = false; model.SignIn.Step = SignInStep.Code; break;
+                case "signin-username": model.SignedIn = false; model.SignIn.Step = SignInStep.Username; break;
+                case "checking": model.Checking = true; model.StatusKnown = false; break;
+                case "install": model.Installed = null; break;
+                case "update": model.Installed = "GalvoRa-win64-20261122-0934.zip"; break;
+                case "update-patch":
+                    model.Installed = "GalvoRa-win64-20261122-0934.zip";
+                    latest.Build = "20261129-1611";
+                    latest.ManifestUrl = new Uri(Net.ServiceBase + "/download/manifest.json");
+                    model.Patch = new PatchEstimate { Files = 3, Bytes = 48234496, Exact = true };
+                    break;
+                case "cant-check": model.Latest = null; model.Status = null; break;
+                case "retry": model.Latest = null; model.Status = null; model.Installed = null; break;
+                case "downloading": p.Phase = Phase.Downloading; break;
+                case "updating": p.Phase = Phase.Downloading; p.IsPatch = true; p.Files = 3; break;
+                case "repairing": p.Phase = Phase.Checking; p.IsRepair = true; break;
+                case "reconnecting": p.Phase = Phase.Reconnecting; break;
+                case "checking-files": p.Phase = Phase.Checking; break;
+                case "unpacking": p.Phase = Phase.Unpacking; break;
+                case "finishing": p.Phase = Phase.Finishing; break;
+                case "ask-repair": AskRepair(); break;
+                case "ask-signout": AskSignOut(); break;
+            }
+            if (p.Phase != Phase.Preparing) { model.Working = true; model.Progress = p; }
+            Changed();
+        }
+
         // ---------------------------------------------------------------- the self-test's hands
 
         public ViewState TestView() { return View(); }
         public void TestSetLatest(LatestInfo latest) { SetLatest(latest); }
         public void TestClick(string id)
         {
-            foreach (HitArea a in view.Areas(View()))
-                if (a.Id == id)
-                {
-                    var at = new MouseEventArgs(MouseButtons.Left, 1, (int)(a.Bounds.X + a.Bounds.Width / 2), (int)(a.Bounds.Y + a.Bounds.Height / 2), 0);
-                    OnMouseDown(at);
-                    OnMouseUp(at);
-                    return;
-                }
+            MouseEventArgs at = MouseOver(id);
+            if (at != null) { OnMouseDown(at); OnMouseUp(at); }
         }
         public void TestKey(Keys key) { HandleKey(key); }
         public void TestType(string text) { field.Text = text; }

@@ -1104,6 +1104,11 @@ namespace CalteTo
             else Skip("putting files in place fails half-way: everything is moved back, the retry downloads nothing", NoMoveLock);
             Test("launcher killed while putting an update in place: undone at the next start", InterruptedApplyIsUndone);
             Test("the window (never shown): UPDATE by patch with patch wording, REPAIR by files", WindowPatchAndRepair);
+            Test("--cleanup removes the launcher's folder and refuses an odd one", CleanupMode);
+            Test("--check reports the window's decision and changes nothing; unreachable service: exit 1", CheckMode);
+            Test("--update installs, is up to date the second time, and is refused while signed out", UpdateMode);
+            Test("--self-update-test downloads a matching installer and refuses one that does not match", SelfUpdateMode);
+            Test("--screenshot paints the state at the scale; an unknown state is refused", ScreenshotMode);
             Test("no code, token, e-mail or account secret in the log, the report or any launcher file", NoSecretsAnywhere);
         }
 
@@ -2405,6 +2410,115 @@ namespace CalteTo
                 File.Delete(Path.Combine(P.Root, "never.txt"));
                 Expect(g.InstalledVersion() == a.ZipName, "the installed version is the old build");
             });
+        }
+
+        /// <summary>
+        /// Runs the program with these arguments as a user does, through Program.Main, and returns
+        /// its exit code; printed gets what it wrote. The log goes back to the test folder.
+        /// </summary>
+        static int RunMain(out string printed, params string[] args)
+        {
+            TextWriter console = Console.Out;
+            StringWriter captured = new StringWriter();
+            Console.SetOut(captured);
+            int code;
+            try { code = Program.Main(args); }
+            finally { Console.SetOut(console); Log.Init(P.LogFile); }
+            printed = captured.ToString();
+            return code;
+        }
+
+        static void CleanupMode()
+        {
+            string root = Path.Combine(P.Root, "GalvoRa-cleanup-mode");
+            Directory.CreateDirectory(Path.Combine(root, "game"));
+            File.WriteAllText(Path.Combine(root, "version.txt"), "v");
+            string text;
+            Expect(RunMain(out text, "--cleanup", "--data", root) == 0 && !Directory.Exists(root), "the launcher's folder is removed, exit 0: " + text);
+            string odd = Path.Combine(P.Root, "NotTheLaunchersFolder");
+            Directory.CreateDirectory(odd);
+            Expect(RunMain(out text, "--cleanup", "--data", odd) == 1 && text.Contains("REFUSED") && Directory.Exists(odd), "a folder not named GalvoRa is refused, exit 1: " + text);
+            Directory.Delete(odd);
+        }
+
+        static void CheckMode()
+        {
+            WithService(s =>
+            {
+                LatestInfo li = InstalledAndCurrent(s);
+                AccountStore.Save(P.AccountFile, TestAccount("u-check", "sek-" + Guid.NewGuid().ToString("N"), "Speedy"));
+                string text;
+                Expect(RunMain(out text, "--check", "--service", s.Base, "--data", P.Root) == 0 && text.Contains("YOU'RE UP TO DATE") && text.Contains("button   : PLAY"),
+                       "installed and current: " + text);
+                FakeBuild b = BuildB();
+                s.SetBuild(b);
+                s.ZipRequests = 0;
+                Expect(RunMain(out text, "--check", "--service", s.Base, "--data", P.Root) == 0 && text.Contains("UPDATE AVAILABLE")
+                       && text.Contains("button   : UPDATE (" + Fmt.Bytes(PatchBytesAtoB(b)) + ")"), "a patch on offer: " + text);
+                Expect(s.ZipRequests == 0 && s.FileRequests == 0 && VersionOnDisk() == li.File, "nothing was downloaded or changed");
+                AccountStore.Delete(P.AccountFile);
+                s.Dispose();
+                Expect(RunMain(out text, "--check", "--service", s.Base, "--data", P.Root) == 1 && text.Contains("Can't reach"), "service unreachable: says so, exit 1: " + text);
+            });
+        }
+
+        static void UpdateMode()
+        {
+            WithService(s =>
+            {
+                Wipe();
+                FakeBuild a = BuildA();
+                s.SetBuild(a);
+                AccountStore.Save(P.AccountFile, TestAccount("u-update", "sek-" + Guid.NewGuid().ToString("N"), "Speedy"));
+                string text;
+                Expect(RunMain(out text, "--update", "--service", s.Base, "--data", P.Root) == 0 && text.Contains("Downloading 100%")
+                       && text.Contains("Build " + Fmt.GameStamp(a.ZipName) + " is installed."), "installs with progress lines: " + text);
+                ExpectFiles(a);
+                Expect(RunMain(out text, "--update", "--service", s.Base, "--data", P.Root) == 0 && text.Contains("up to date"), "the second time it is up to date: " + text);
+                s.SetBuild(BuildB());
+                AccountStore.Delete(P.AccountFile);
+                Expect(RunMain(out text, "--update", "--service", s.Base, "--data", P.Root) == 1 && text.Contains("REFUSED"), "signed out: refused, exit 1: " + text);
+                ExpectFiles(a);
+            });
+        }
+
+        static void SelfUpdateMode()
+        {
+            WithService(s =>
+            {
+                s.SetBuild(BuildA());
+                s.LauncherVersion = "1.2.0";
+                s.LauncherInstaller = Noise(77, 50000);
+                string text, msi = Path.Combine(P.Root, "launcher-update", "GalvoRaSetup-1.2.0.msi");
+                Expect(RunMain(out text, "--self-update-test", "--as-version", "1.2.0", "--service", s.Base, "--data", P.Root) == 1
+                       && text.Contains("No newer launcher"), "as version 1.2.0 nothing newer is offered, exit 1: " + text);
+                Expect(RunMain(out text, "--self-update-test", "--service", s.Base, "--data", P.Root) == 0 && File.Exists(msi)
+                       && SameBytes(File.ReadAllBytes(msi), s.LauncherInstaller) && text.Contains("msiexec.exe /i \"" + msi + "\""), "1.0.0 downloads 1.2.0's installer and names its command: " + text);
+                s.CorruptPath = "GalvoRaSetup-1.2.0.msi";
+                Expect(RunMain(out text, "--self-update-test", "--service", s.Base, "--data", P.Root) == 1 && text.Contains("REFUSED") && !File.Exists(msi),
+                       "an installer that does not match is thrown away, exit 1: " + text);
+                FileUtil.TryDeleteTree(Path.Combine(P.Root, "launcher-update"));
+            });
+        }
+
+        static void ScreenshotMode()
+        {
+            string png = Path.Combine(P.Root, "shot.png"), text;
+            float dpi;
+            using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) dpi = g.DpiX;
+            foreach (string state in new[] { "checking", "install" })
+            {
+                Expect(RunMain(out text, "--screenshot", png, "--state", state, "--scale", "1.5", "--data", P.Root) == 0, "state " + state + " painted: " + text);
+                using (Bitmap bmp = new Bitmap(png))
+                {
+                    float scale = dpi / 96f * 1.5f;
+                    Expect(bmp.Width == (int)Math.Round(980 * scale) && bmp.Height == (int)Math.Round(560 * scale), "the picture is 980x560 times the scale (" + bmp.Width + "x" + bmp.Height + ")");
+                    Expect(Near(bmp.GetPixel((int)(664 * scale), (int)(398 * scale)), state == "install" ? Palette.Yellow : Palette.Slate), "the big button has the colour of " + state);
+                }
+            }
+            File.Delete(png);
+            Expect(RunMain(out text, "--screenshot", png, "--state", "nonsense", "--data", P.Root) == 2 && text.Contains("signin-email") && !File.Exists(png),
+                   "an unknown state lists the states, exit 2: " + text);
         }
 
         static void WindowPatchAndRepair()

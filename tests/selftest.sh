@@ -11,8 +11,11 @@ python3 tests/server.py "$work/zips" "$work/port" 120 &
 server=$!
 trap 'kill $server 2>/dev/null; rm -rf "$work"' EXIT
 for i in $(seq 100); do [ -f "$work/port" ] && break; sleep 0.1; done
-selftest() { MONO_IOMAP=all xvfb-run -a mono bin/Debug/net48/CalteTo.exe --selftest --source "$1" --data "$2"; }
-status=0
-selftest "$work/zips/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-files" || status=1
-selftest "http://127.0.0.1:$(cat "$work/port")/files/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-http" || status=1
-exit $status
+# One X server for both runs.
+MONO_IOMAP=all xvfb-run -a bash -c '
+    status=0
+    mono bin/Debug/net48/CalteTo.exe --selftest --source "$1" --data "$2" || status=1
+    mono bin/Debug/net48/CalteTo.exe --selftest --source "$3" --data "$4" || status=1
+    exit $status' selftest \
+    "$work/zips/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-files" \
+    "http://127.0.0.1:$(cat "$work/port")/files/GalvoRa-win64-test-0001.zip" "$work/GalvoRa-http"
