@@ -150,7 +150,7 @@ namespace CalteTo
 
         void PaintDialog(Graphics g, ViewState v)
         {
-            using (Brush dim = new SolidBrush(Color.FromArgb(200, Palette.Ink))) g.FillRectangle(dim, Px(new RectangleF(0, 0, DesignWidth, DesignHeight)));
+            Fill(g, Color.FromArgb(200, Palette.Ink), new RectangleF(0, 0, DesignWidth, DesignHeight));
             Fill(g, Palette.Panel, DialogBox);
             Fill(g, Palette.Yellow, new RectangleF(DialogBox.X, DialogBox.Y, DialogBox.Width, 6));
             Text(g, v.Dialog.Title, 22, FontStyle.Bold, Palette.Cream, new RectangleF(314, 184, 352, 32), StringAlignment.Near);
