@@ -186,6 +186,8 @@ namespace CalteTo
                 l.Prefixes.Add("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/");
                 try { l.Start(); }
                 catch (HttpListenerException) { continue; }
+                // Mono reports a port in use as a SocketException.
+                catch (System.Net.Sockets.SocketException) { continue; }
                 FakeService f = new FakeService();
                 f.listener = l;
                 f.Base = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture);

@@ -11,8 +11,9 @@ python3 tests/server.py "$work/zips" "$work/port" 120 &
 server=$!
 trap 'kill $server 2>/dev/null; rm -rf "$work"' EXIT
 for i in $(seq 100); do [ -f "$work/port" ] && break; sleep 0.1; done
-# One X server for both runs.
-MONO_IOMAP=all xvfb-run -a bash -c '
+# One X server for both runs, which does not reset when the first run's connection closes (a
+# reset can refuse the second run's display).
+MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" bash -c '
     status=0
     mono bin/Debug/net48/CalteTo.exe --selftest --source "$1" --data "$2" || status=1
     mono bin/Debug/net48/CalteTo.exe --selftest --source "$3" --data "$4" || status=1
