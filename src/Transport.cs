@@ -23,8 +23,6 @@ namespace CalteTo
         /// past this is cut before it reaches the window.</summary>
         public const int NewsMaxLines = 6;
 
-        private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
         /// <summary>Which server the launcher talks to. Normally the website, but the launcher can be pointed
         /// at a service running on this machine. Only a plain HTTP service on this machine is accepted for that:
         /// anything else would be a way to redirect the launcher to an attacker's server.</summary>
@@ -65,8 +63,8 @@ namespace CalteTo
         /// pool than the default.</summary>
         public static void InitTls()
         {
-            // TLS 1.3 is not named in this framework's enum; a system that cannot offer it falls back to TLS 1.2.
-            try { ServicePointManager.SecurityProtocol = Tls13 | SecurityProtocolType.Tls12; }
+            // A system that cannot offer TLS 1.3 falls back to TLS 1.2.
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.DefaultConnectionLimit = 8;
@@ -78,7 +76,7 @@ namespace CalteTo
         {
             // Returns false once TLS 1.3 is no longer offered, so a second handshake failure is
             // thrown, not retried.
-            if ((ServicePointManager.SecurityProtocol & Tls13) == 0) return false;
+            if ((ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls13) == 0) return false;
             // This setting is process-wide: every later request in the launcher uses TLS 1.2 only.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Log.Write("TLS 1.3 handshake failed; using TLS 1.2 only from now on.");
