@@ -1263,12 +1263,12 @@ namespace CalteTo
 
         private GameManifest FetchManifest(LatestInfo latest, CancellationToken ct)
         {
-            string finalUrl;
+            string contentType;
             int status;
             // The manifest may be up to 32 MiB. A 404 or 410 means no per-file list, which callers
             // treat as a fallback to the zip.
             string body = Net.GetString(latest.ManifestUrl, 33554432, NetTimeoutMs,
-                latest.RestrictToSite, ct, out finalUrl, out status);
+                latest.RestrictToSite, ct, out contentType, out status);
             if (status == 404 || status == 410)
             {
                 return null; // the site has no file list for this build
