@@ -12,7 +12,7 @@ namespace CalteTo
 {
     internal sealed class GameInstaller
     {
-        private const long SpaceMargin = 67108864L;
+        private const long SpaceMargin = 64L * 1024 * 1024;
 
         public int MaxRetries = 5;
         public int RetryDelayMs = 2000;
@@ -1267,7 +1267,7 @@ namespace CalteTo
             int status;
             // The manifest may be up to 32 MiB. A 404 or 410 means no per-file list, which callers
             // treat as a fallback to the zip.
-            string body = Net.GetString(latest.ManifestUrl, 33554432, NetTimeoutMs,
+            string body = Net.GetString(latest.ManifestUrl, 32 * 1024 * 1024, NetTimeoutMs,
                 latest.RestrictToSite, ct, out contentType, out status);
             if (status == 404 || status == 410)
             {
